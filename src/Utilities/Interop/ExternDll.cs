@@ -1,0 +1,10 @@
+namespace Box.Utilities.Interop
+{
+    public static class ExternDll
+    {
+        /// <summary>
+        /// Shared library name used by the WTS P/Invoke declarations.
+        /// </summary>
+        public const string Wtsapi32 = "Wtsapi32.dll";
+    }
+}
