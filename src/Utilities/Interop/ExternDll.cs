@@ -6,5 +6,10 @@ namespace Box.Utilities.Interop
         /// Shared library name used by the WTS P/Invoke declarations.
         /// </summary>
         public const string Wtsapi32 = "Wtsapi32.dll";
+
+        /// <summary>
+        /// Shared library name used by the window style P/Invoke declarations.
+        /// </summary>
+        public const string User32 = "user32.dll";
     }
 }

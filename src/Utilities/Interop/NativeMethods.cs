@@ -28,5 +28,11 @@ namespace Box.Utilities.Interop
         public static extern bool GetNamedPipeServerProcessId(
         IntPtr Pipe,
         out uint ServerProcessId);
+
+        [DllImport(ExternDll.User32)]
+        public static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
+        [DllImport(ExternDll.User32)]
+        public static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
     }
 }
