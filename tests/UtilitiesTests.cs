@@ -13,9 +13,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// The tests share Mono's registry and static state, so they run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Tests
 {
     public class UtilitiesTests
