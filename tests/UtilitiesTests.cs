@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using Box.Utilities.Configuration;
@@ -117,6 +118,20 @@ namespace Tests
             Assert.Equal("True", (string)result["flag"]);
             Assert.Equal("x,y,1", (string)result["list"]);
             Assert.Equal("", (string)result["empty"]);
+
+            // Dates and decimals keep their JSON text on a culture with other formats.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                result = FastJsonConverter.Deserialize("{\"when\":\"2026-12-14T10:00:00Z\",\"list\":[1.5,2]}");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal("2026-12-14T10:00:00Z", (string)result["when"]);
+            Assert.Equal("1.5,2", (string)result["list"]);
         }
 
         // Job 14

@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,7 +15,8 @@ namespace Box.Utilities.Serialization
         public static JObject Deserialize(string rawJson)
         {
             var jsonObject = new JObject();
-            using (var reader = new JsonTextReader(new StringReader(rawJson)))
+            // Dates stay as written, and values are formatted the same on every culture.
+            using (var reader = new JsonTextReader(new StringReader(rawJson)) { DateParseHandling = DateParseHandling.None })
             {
                 var lastTokenType = string.Empty;
                 var isArray = false;
@@ -32,9 +35,9 @@ namespace Box.Utilities.Serialization
                         else
                         {
                             if (isArray)
-                                arrayValue += reader.Value + ",";
+                                arrayValue += Convert.ToString(reader.Value, CultureInfo.InvariantCulture) + ",";
                             else
-                                jsonObject.Add(lastTokenType, reader.Value.ToString());
+                                jsonObject.Add(lastTokenType, Convert.ToString(reader.Value, CultureInfo.InvariantCulture));
                         }
                     }
                     else if (reader.TokenType == JsonToken.StartArray || reader.TokenType == JsonToken.EndArray)
