@@ -28,12 +28,12 @@ namespace Box.Utilities.Util
             result = 0;
             object resultObject = null;
 
-            bool result1 = GetValue(registryHive, registryView, registryLocation, valueName, out resultObject);
-            if (result1)
+            bool found = GetValue(registryHive, registryView, registryLocation, valueName, out resultObject);
+            if (found)
             {
                 result = Convert.ToInt32(resultObject);
             }
-            return result1;
+            return found;
         }
 
         public virtual bool GetValue(Tuple<RegistryHive, RegistryView, string, string> path, out string value)
@@ -52,12 +52,12 @@ namespace Box.Utilities.Util
             result = null;
             object resultObject = null;
 
-            bool result1 = GetValue(registryHive, registryView, registryLocation, valueName, out resultObject);
-            if (result1)
+            bool found = GetValue(registryHive, registryView, registryLocation, valueName, out resultObject);
+            if (found)
             {
                 result = Convert.ToString(resultObject);
             }
-            return result1;
+            return found;
         }
 
         public bool SetValue(Tuple<RegistryHive, RegistryView, string, string> path, int value)
