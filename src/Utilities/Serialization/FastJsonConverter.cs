@@ -18,7 +18,7 @@ namespace Box.Utilities.Serialization
             // Dates stay as written, and values are formatted the same on every culture.
             using (var reader = new JsonTextReader(new StringReader(rawJson)) { DateParseHandling = DateParseHandling.None })
             {
-                var lastTokenType = string.Empty;
+                var lastPropertyName = string.Empty;
                 var isArray = false;
                 var arrayValue = string.Empty;
                 while (reader.Read())
@@ -30,14 +30,14 @@ namespace Box.Utilities.Serialization
                         {
                             // Holds the most recent property name, which is used as the key for
                             // the values that follow it.
-                            lastTokenType = reader.Value.ToString();
+                            lastPropertyName = reader.Value.ToString();
                         }
                         else
                         {
                             if (isArray)
                                 arrayValue += Convert.ToString(reader.Value, CultureInfo.InvariantCulture) + ",";
                             else
-                                jsonObject.Add(lastTokenType, Convert.ToString(reader.Value, CultureInfo.InvariantCulture));
+                                jsonObject.Add(lastPropertyName, Convert.ToString(reader.Value, CultureInfo.InvariantCulture));
                         }
                     }
                     else if (reader.TokenType == JsonToken.StartArray || reader.TokenType == JsonToken.EndArray)
@@ -48,7 +48,7 @@ namespace Box.Utilities.Serialization
                         {
                             // Drops the trailing comma that comes after the last element.
                             var arrayValueTrimmed = arrayValue.Length > 0 ? arrayValue.Substring(0,arrayValue.Length - 1) : arrayValue;
-                            jsonObject.Add(lastTokenType, arrayValueTrimmed);
+                            jsonObject.Add(lastPropertyName, arrayValueTrimmed);
                             arrayValue = string.Empty;
                         }
                     }
