@@ -1,10 +1,7 @@
-using Microsoft.Win32;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
-using System.Runtime.CompilerServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
@@ -335,10 +332,10 @@ namespace Box.Desktop.DeviceId
             return false;
         }
 
-        // Restore and validate global deviceIdu and deviceData
+        // Restore and validate global deviceId and deviceData
         // returns steps that should be taken, null when following steps to generate new DeviceID and 
         // DeviceData should be taken
-        private List<Steps> RestoreAndValidateGlobalProperites(DeviceData currentDeviceData)
+        private List<Steps> RestoreAndValidateGlobalProperties(DeviceData currentDeviceData)
         {
             string restoredDeviceIdTmp = RestoreGlobalDeviceId();
             DeviceData restoredDeviceDataTmp = RestoreGlobalDeviceData();
@@ -407,10 +404,10 @@ namespace Box.Desktop.DeviceId
             return null;
         }
 
-        // Restore and validate local deviceIdu and deviceData
+        // Restore and validate local deviceId and deviceData
         // returns steps that should be taken, null when following steps to generate new DeviceID and 
         // DeviceData should be taken
-        private List<Steps> RestoreAndValidateLocalProperites(DeviceData currentDeviceData)
+        private List<Steps> RestoreAndValidateLocalProperties(DeviceData currentDeviceData)
         {
             string restoredDeviceIdTmp = RestoreLocalDeviceId();
             DeviceData restoredDeviceDataTmp = RestoreLocalDeviceData();
@@ -435,7 +432,7 @@ namespace Box.Desktop.DeviceId
         // otherwise new id and data should be created and saved
         private List<Steps> RestoreAndValidate(DeviceData currentDeviceData)
         {
-            List<Steps> steps = RestoreAndValidateGlobalProperites(currentDeviceData);
+            List<Steps> steps = RestoreAndValidateGlobalProperties(currentDeviceData);
             if (steps != null)
             {
                 return steps;
@@ -447,7 +444,7 @@ namespace Box.Desktop.DeviceId
                 return new List<Steps> { Steps.GENERATE_DEVICEID_AND_DEVICEDATA };
             }
 
-            steps = RestoreAndValidateLocalProperites(currentDeviceData);
+            steps = RestoreAndValidateLocalProperties(currentDeviceData);
             if (steps != null)
             {
                 return steps;
@@ -458,7 +455,7 @@ namespace Box.Desktop.DeviceId
         }
 
         // Clear local properties
-        private void ClearLocalProperites()
+        private void ClearLocalProperties()
         {
             logger.Info("Clearing local properties");
             // when we are in local part and global data does not match
@@ -490,7 +487,7 @@ namespace Box.Desktop.DeviceId
                 switch (step)
                 {
                     case Steps.CLEAR_LOCAL_DATA:
-                        ClearLocalProperites();
+                        ClearLocalProperties();
                         break;
                     case Steps.GENERATE_DEVICEID_AND_DEVICEDATA:
                         // Data is written before the id, so a reader that finds an id also finds
